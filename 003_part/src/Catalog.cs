@@ -14,3 +14,7 @@ record Pair(string code, string token);
 record PairStatus(bool paired);
 
 record Grant(string wrapped, long expires);
+
+record PlayerNetwork(int protocol, PlayerServer[] servers);
+
+record PlayerServer(string origin, string tag);

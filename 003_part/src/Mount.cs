@@ -16,7 +16,7 @@ sealed class Mount : IDisposable
         Cache = Path.Combine(cache, release.cipher + ".wpap");
         link = Path.Combine(mods, "WPAP-" + release.cipher + ".rpf");
         var volume = Path.Combine(scratch, "volume");
-        target = Path.Combine(volume, "wpap_external_test.rpf");
+        target = Path.Combine(volume, "elratec_external_test.rpf");
         // A link to a volume file that no longer exists is stale. Remove it, or CreateSymbolicLink
         // below fails because the path is taken.
         if (new FileInfo(link).LinkTarget == target && !File.Exists(target)) File.Delete(link);
@@ -29,7 +29,7 @@ sealed class Mount : IDisposable
         };
         foreach (var argument in new[] { volume, Cache, Path.Combine(scratch, "ranges.json"), Path.Combine(scratch, "index.bin"), release.size.ToString(), release.cipher })
             start.ArgumentList.Add(argument);
-        start.Environment["WPAP_KEY_SERVICE"] = new Uri(origin, "r/" + release.cipher + "/").AbsoluteUri;
+        start.Environment["ELRATEC_KEY_SERVICE"] = new Uri(origin, "r/" + release.cipher + "/").AbsoluteUri;
         process = Process.Start(start) ?? throw new IOException("WinFsp se nespustil.");
         try
         {

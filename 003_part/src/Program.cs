@@ -186,6 +186,21 @@ internal static partial class Program {
         }
     }
 
+    /// <summary>
+    /// Pairs the public key with this server; in auto mode the launch nonce goes along.
+    /// </summary>
+    private static async Task<Pair> Pairing(HttpClient http, RSA rsa, string? launch, CancellationToken ct) {
+        using HttpResponseMessage response = await http.PostAsJsonAsync("pair",
+            new { publicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()), launch }, ct);
+        response.EnsureSuccessStatusCode();
+        Pair pair = await response.Content.ReadFromJsonAsync<Pair>(ct) ?? throw new InvalidDataException();
+        if (!Regex.IsMatch(pair.code, @"\A[0-9a-f]{16}\z") || !Regex.IsMatch(pair.token, @"\A[0-9a-f]{64}\z"))
+            throw new InvalidDataException("Neplatná relace.");
+        // Status and renewal requests from here on carry the pairing token.
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", pair.token);
+        return pair;
+    }
+
     private static async Task Run(string[] args, CancellationToken ct) {
         Directory.CreateDirectory(Home);
         using FileStream single = new(Path.Combine(Home, "session.lock"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
@@ -210,14 +225,7 @@ internal static partial class Program {
         try {
             await Prepare(Http, origin, catalog, mounts, ct);
             using RSA rsa = RSA.Create(2048);
-            using HttpResponseMessage response = await Http.PostAsJsonAsync("pair",
-                new { publicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo()) }, ct);
-            response.EnsureSuccessStatusCode();
-            Pair pair = await response.Content.ReadFromJsonAsync<Pair>(ct) ?? throw new InvalidDataException();
-            if (!Regex.IsMatch(pair.code, @"\A[0-9a-f]{16}\z") || !Regex.IsMatch(pair.token, @"\A[0-9a-f]{64}\z"))
-                throw new InvalidDataException("Neplatná relace.");
-            // Status and renewal requests from here on carry the pairing token.
-            Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", pair.token);
+            Pair pair = await Pairing(Http, rsa, null, ct);
             Console.WriteLine("Připoj se k serveru. Pokud automatické spárování neproběhne, na hráčském PC ve FiveM konzoli F8 zadej:");
             Console.WriteLine("elratec " + pair.code);
             ProcessStartInfo start = new(fiveM) { UseShellExecute = false };
