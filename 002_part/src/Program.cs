@@ -126,8 +126,8 @@ static class Setup {
             report("Vytvářím zástupce v nabídce Start…");
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
             dynamic link = shell.CreateShortcut(Path.Combine(programs, "WP Asset Protection.lnk"));
-            link.TargetPath = Path.Combine(final, "WPAP.exe");
-            link.IconLocation = Path.Combine(final, "WPAP.exe") + ",0";
+            link.TargetPath = Path.Combine(final, "ELRATEC.exe");
+            link.IconLocation = Path.Combine(final, "ELRATEC.exe") + ",0";
             link.WorkingDirectory = final;
             link.Save();
             return final;
