@@ -10,7 +10,7 @@ using Xunit;
 
 /// <summary>One stand-in service with one release, and that release's files as the client saves them.</summary>
 public sealed class ProviderFixture : IDisposable {
-    public readonly Service Service;
+    public readonly Running Server;
     public readonly HttpClient Http;
     public readonly byte[] Archive;
     public readonly string Cipher, Package, Ranges = Path.Combine(Service.Scratch, "ranges.json"), Index = Path.Combine(Service.Scratch, "index.bin");
@@ -18,7 +18,7 @@ public sealed class ProviderFixture : IDisposable {
     public ProviderFixture() {
         string[] files = Service.Archive("provider", 1048576 + 5 * 65536 + 1234);
         int port = Service.FreePort();
-        Service = new Service(["--server", port.ToString(), .. files]);
+        Server = Service.Start(["--server", port.ToString(), .. files]);
         Archive = File.ReadAllBytes(files[0]);
         Http = new HttpClient { BaseAddress = new Uri($"https://127.0.0.1:{port}/") };
         Cipher = Http.GetFromJsonAsync<JsonElement>("catalog").Result.GetProperty("releases")[0].GetProperty("cipher").GetString()!;
@@ -49,7 +49,7 @@ public sealed class ProviderFixture : IDisposable {
 
     public void Dispose() {
         Http.Dispose();
-        Service.Dispose();
+        Server.Dispose();
     }
 }
 
