@@ -14,10 +14,7 @@ public static class Service {
     public static readonly string Scratch = Directory.CreateTempSubdirectory("elratec-tests-").FullName;
     public static readonly string Certificate = Path.Combine(Scratch, "service.pem");
     [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-    /// <summary>
-    /// Set for this process's TLS (OpenSSL reads the native environment) and for the processes it
-    /// starts; a test run's data stays in Scratch.
-    /// </summary>
+    // For this process's TLS (OpenSSL reads the native environment) and the processes it starts.
     [ModuleInitializer]
     internal static void Trust() {
         foreach ((string name, string value) in new[] { ("SSL_CERT_FILE", Certificate), ("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Scratch, "data")).FullName) }) {

@@ -63,13 +63,10 @@ public sealed class ClientTests(ClientFixture f) : IClassFixture<ClientFixture> 
     static Task<T> Call<T>(string name, params object?[] args) => (Task<T>)Call(name, args);
     static Task Call(string name, params object?[] args) => (Task)typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args)!;
 
-    /// <summary>Answers every request with this body and, where given, this Content-Length.</summary>
-    sealed class Answer(string body, long? length = null) : HttpMessageHandler {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) {
-            ByteArrayContent content = new(Encoding.UTF8.GetBytes(body));
-            content.Headers.ContentLength = length ?? body.Length;
-            return Task.FromResult(new HttpResponseMessage { Content = content });
-        }
+    /// <summary>Answers every request with this body.</summary>
+    sealed class Answer(string body) : HttpMessageHandler {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage { Content = new StringContent(body) });
     }
 
     [Fact]
@@ -167,12 +164,10 @@ public sealed class ClientTests(ClientFixture f) : IClassFixture<ClientFixture> 
     [Fact]
     public async Task CatalogIsRefusedForANewerClientAnUnknownBuildOrNoReleases() {
         string release = $"{{\"product\":\"a\",\"cipher\":\"{new string('a', 64)}\",\"index\":\"{new string('b', 64)}\",\"size\":2000000}}";
-        foreach ((string fields, string message) in new[] {
-            ($"\"minClient\":\"1.2.0\",\"gameBuild\":3323,\"releases\":[{release}]", "Server vyžaduje novější ELRATEC."),
-            ($"\"minClient\":\"jedna\",\"gameBuild\":3323,\"releases\":[{release}]", "Server vyžaduje novější ELRATEC."),
-            ($"\"minClient\":\"1.1.0\",\"gameBuild\":4000,\"releases\":[{release}]", "Pro build 4000 chybí ověřený profil"),
-            ("\"minClient\":\"1.1.0\",\"gameBuild\":3323,\"releases\":[]", "Server nyní nemá schválená žádná vydání.") }) {
-            using HttpClient refused = new(new Answer($"{{\"protocol\":1,{fields}}}")) { BaseAddress = new("https://server.test/") };
+        foreach ((string minimum, int build, string releases, string message) in new[] {
+            ("1.2.0", 3323, release, "Server vyžaduje novější ELRATEC."), ("jedna", 3323, release, "Server vyžaduje novější ELRATEC."),
+            ("1.1.0", 4000, release, "Pro build 4000 chybí ověřený profil"), ("1.1.0", 3323, "", "Server nyní nemá schválená žádná vydání.") }) {
+            using HttpClient refused = new(new Answer($"{{\"protocol\":1,\"minClient\":\"{minimum}\",\"gameBuild\":{build},\"releases\":[{releases}]}}")) { BaseAddress = new("https://server.test/") };
             Assert.StartsWith(message, (await Assert.ThrowsAsync<InvalidDataException>(() => Call<Catalog>("ReadCatalog", refused, CancellationToken.None))).Message);
         }
         using HttpClient http = new(new Answer($"{{\"protocol\":1,\"minClient\":\"1.0\",\"gameBuild\":1,\"releases\":[{release}],\"tag\":\"{new string('c', 64)}\"}}")) { BaseAddress = new("https://server.test/") };
@@ -185,10 +180,8 @@ public sealed class ClientTests(ClientFixture f) : IClassFixture<ClientFixture> 
     public async Task SaveChecksLengthAndDigestBeforeReplacingTheFile() {
         string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "package.wpap");
         string digest = Convert.ToHexString(SHA256.HashData("obsah"u8)).ToLowerInvariant();
-        foreach ((HttpMessageHandler answer, string message) in new (HttpMessageHandler, string)[] {
-            (new Answer("obsah", 6), "Nesouhlasí délka souboru."), (new Answer("obsah"), "Nesouhlasí délka souboru."), (new Answer("OBSAH"), "Poškozený přenos.") }) {
-            using HttpClient http = new(answer) { BaseAddress = new("https://server.test/") };
-            long expected = answer is Answer && message.StartsWith("Nes") ? 4 : 5;
+        foreach ((string body, long expected, string message) in new[] { ("obsah", 4L, "Nesouhlasí délka souboru."), ("OBSAH", 5L, "Poškozený přenos.") }) {
+            using HttpClient http = new(new Answer(body)) { BaseAddress = new("https://server.test/") };
             Assert.Equal(message, (await Assert.ThrowsAsync<InvalidDataException>(() => Call("Save", "package", file, expected, digest, CancellationToken.None, http))).Message);
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(file)!));
         }

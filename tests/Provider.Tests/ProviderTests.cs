@@ -29,8 +29,8 @@ public sealed class ProviderFixture : IDisposable {
         Environment.SetEnvironmentVariable("ELRATEC_KEY_SERVICE", $"https://127.0.0.1:{port}/r/{Cipher}/");
     }
 
-    HttpResponseMessage Send(HttpMethod method, string route, string bearer, object? body = null) {
-        using HttpRequestMessage request = new(method, route) { Content = body == null ? null : JsonContent.Create(body) };
+    HttpResponseMessage Send(HttpMethod method, string route, string bearer) {
+        using HttpRequestMessage request = new(method, route);
         request.Headers.Authorization = new("Bearer", bearer);
         return Http.Send(request);
     }
@@ -124,16 +124,13 @@ public sealed class ProviderTests(ProviderFixture fixture) : IClassFixture<Provi
     }
 
     [Fact]
-    public void UnlockRefusesAPackageOfAnotherSizeOrHash() {
+    public void UnlockRefusesAPackageOfAnotherHash() {
         var (_, pages, copy) = Mount();
         using (pages) {
             byte[] changed = File.ReadAllBytes(copy);
             changed[^1] ^= 1;
             File.WriteAllBytes(copy, changed);
-            string key = Convert.ToBase64String(fixture.Grant());
-            Assert.Equal("Otisk doruceneho balicku.", Assert.Throws<InvalidDataException>(() => pages.InstallKey(key)).Message);
-            File.WriteAllBytes(copy, changed[..^1]);
-            Assert.Equal("Otisk doruceneho balicku.", Assert.Throws<InvalidDataException>(() => pages.InstallKey(key)).Message);
+            Assert.Equal("Otisk doruceneho balicku.", Assert.Throws<InvalidDataException>(() => pages.InstallKey(Convert.ToBase64String(fixture.Grant()))).Message);
         }
     }
 

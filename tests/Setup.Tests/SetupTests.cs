@@ -9,10 +9,8 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>
-/// Each test works in a folder of its own: under Mono the special folders are empty, so the
-/// installer stand-ins put .NET and WinFsp into the working folder, beside msiexec.exe.
-/// </summary>
+// Each test works in a folder of its own: under Mono the special folders are empty, so the
+// installer stand-ins put .NET and WinFsp into the working folder, beside msiexec.exe.
 public sealed class SetupTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "wpap-setup-" + Guid.NewGuid().ToString("N")), previous = Environment.CurrentDirectory;
