@@ -51,7 +51,8 @@ internal static partial class Program {
         List<Mount> mounts = [];
         try {
             using RSA rsa = RSA.Create(2048);
-            string nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(), preparedTag = "";
+            static string Nonce() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+            string nonce = Nonce(), preparedTag = "";
             DateTime launched = DateTime.UtcNow;
             Process.Start(GameStart(fiveM, nonce, null))!.Dispose();
             IEnumerable<Release> prepared = [];
@@ -77,7 +78,7 @@ internal static partial class Program {
                     (preparedTag, prepared) = (tag, catalog.releases);
                     if (!ClosingGame(fiveM, launched)) Console.WriteLine("Ukonči FiveM. ELRATEC ho znovu spustí s archivy vybraného serveru.");
                     while (GameActive()) await Task.Delay(1000, ct);
-                    nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+                    nonce = Nonce();
                     launched = DateTime.UtcNow;
                     Process.Start(GameStart(fiveM, nonce, catalog.joinCode))!.Dispose();
                     (paired, confirmed, absentSince) = (false, false, 0);
@@ -87,15 +88,7 @@ internal static partial class Program {
                     await Pairing(http, rsa, nonce, ct);
                     (paired, pairingDeadline) = (true, DateTimeOffset.UtcNow.AddMinutes(10));
                 }
-                if (!confirmed) {
-                    if (DateTimeOffset.UtcNow > pairingDeadline)
-                        throw new TimeoutException("Platnost párování vypršela.");
-                    PairStatus? status = await http.GetFromJsonAsync<PairStatus>("status", ct);
-                    confirmed = status?.paired ?? false;
-                    if (!confirmed) { await Task.Delay(2000, ct); continue; }
-                }
-                await Renew(http, rsa, mounts, now, pairingDeadline, ct);
-                await Task.Delay(mounts.Any(m => m.NextGrant == 0) ? 2000 : 10000, ct);
+                confirmed = await Poll(http, rsa, mounts, now, pairingDeadline, confirmed, ct);
             }
         } finally {
             foreach (Mount mount in mounts.AsEnumerable().Reverse()) mount.Dispose();

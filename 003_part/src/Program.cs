@@ -242,21 +242,30 @@ internal static partial class Program {
                 if (GameActive()) absentSince = 0;
                 else if (absentSince == 0) absentSince = now;
                 else if (now - absentSince >= 15) return;
-                if (!confirmed) {
-                    if (DateTimeOffset.UtcNow > pairingDeadline)
-                        throw new TimeoutException("Platnost párování vypršela.");
-                    PairStatus? status = await Http.GetFromJsonAsync<PairStatus>("status", ct);
-                    confirmed = status?.paired ?? false;
-                    if (!confirmed) { await Task.Delay(2000, ct); continue; }
-                }
-                await Renew(Http, rsa, mounts, now, pairingDeadline, ct);
-                // Polling is faster while any mount still has NextGrant at 0.
-                await Task.Delay(mounts.Any(m => m.NextGrant == 0) ? 2000 : 10000, ct);
+                confirmed = await Poll(Http, rsa, mounts, now, pairingDeadline, confirmed, ct);
             }
         } finally {
             // Mounts are disposed in the reverse order of creation.
             foreach (Mount mount in mounts.AsEnumerable().Reverse()) mount.Dispose();
         }
+    }
+
+    /// <summary>
+    /// One round of polling: until the game has confirmed the pairing, its status is asked; after
+    /// that the grants are renewed. Returns whether the pairing is confirmed.
+    /// </summary>
+    private static async Task<bool> Poll(HttpClient http, RSA rsa, List<Mount> mounts, long now, DateTimeOffset pairingDeadline, bool confirmed, CancellationToken ct) {
+        if (!confirmed) {
+            if (DateTimeOffset.UtcNow > pairingDeadline)
+                throw new TimeoutException("Platnost párování vypršela.");
+            PairStatus? status = await http.GetFromJsonAsync<PairStatus>("status", ct);
+            confirmed = status?.paired ?? false;
+            if (!confirmed) { await Task.Delay(2000, ct); return false; }
+        }
+        await Renew(http, rsa, mounts, now, pairingDeadline, ct);
+        // Polling is faster while any mount still has NextGrant at 0.
+        await Task.Delay(mounts.Any(m => m.NextGrant == 0) ? 2000 : 10000, ct);
+        return true;
     }
 
     private static async Task<int> Main(string[] args) {
