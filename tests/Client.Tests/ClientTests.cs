@@ -157,7 +157,7 @@ public sealed class ClientTests(ClientFixture f) : IClassFixture<ClientFixture> 
         await Assert.ThrowsAsync<InvalidDataException>(() => Program.Renew(http, rsa, mounts, now + 86400, deadline, default));
         await Program.Renew(http, rsa, mounts, now, deadline, default);
         Assert.True(mount.Unlocked);
-        Assert.Equal(now + (120 - (now - DateTimeOffset.UtcNow.ToUnixTimeSeconds())) / 2, mount.NextGrant, 1.0);
+        Assert.InRange(mount.NextGrant, now + 60, now + 61);
         Assert.Equal(32 + release.size + 16 * ((release.size + 65535) / 65536), new FileInfo(mount.Cache).Length);
     }
 
