@@ -43,7 +43,7 @@ builder.WebHost.ConfigureKestrel(kestrel => {
 var app = builder.Build();
 Server? At(HttpContext context) => servers.Find(s => s.Port == context.Connection.LocalPort);
 string? Bearer(HttpContext context) => context.Request.Headers.Authorization.ToString() is ['B', 'e', 'a', 'r', 'e', 'r', ' ', .. var token] ? token : null;
-IResult Locked<T>(HttpContext context, Func<Server, T> answer) where T : IResult {
+IResult Locked(HttpContext context, Func<Server, IResult> answer) {
     Server? server = At(context);
     if (server == null) return Results.NotFound();
     lock (gate) return answer(server);
