@@ -61,8 +61,8 @@ app.MapGet("/r/{cipher}/package", (HttpContext context, string cipher) => WithRe
 app.MapPost("/pair", (HttpContext context, PairRequest request) => Locked(context, server => {
     RSA key = RSA.Create();
     key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(request.publicKey), out _);
-    Pairing pairing = new(key, Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant(), request.launch);
-    string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+    Pairing pairing = new(key, Hex.Random(8), request.launch);
+    string token = Hex.Random(32);
     server.Pairings[token] = pairing;
     Console.WriteLine($"pair {server.Port} code={pairing.Code} launch={pairing.Launch}");
     return Results.Json(new { code = pairing.Code, token });
@@ -73,7 +73,7 @@ app.MapPost("/r/{cipher}/grant", (HttpContext context, string cipher) => WithRel
     if (!server.Pairings.TryGetValue(Bearer(context) ?? "", out Pairing? pairing)) return Results.Unauthorized();
     if (!server.Joined(pairing)) return Results.StatusCode(403);
     Grant grant = new(release, RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(32), DateTimeOffset.UtcNow.ToUnixTimeSeconds() + grantSeconds);
-    server.Grants[Convert.ToHexString(grant.Token).ToLowerInvariant()] = grant;
+    server.Grants[Hex.Of(grant.Token)] = grant;
     byte[] wrapped = pairing.Key.Encrypt([.. grant.Token, .. grant.SessionKey], RSAEncryptionPadding.OaepSHA256);
     Console.WriteLine($"grant {release.Cipher} expires={grant.Expires}");
     return Results.Json(new { wrapped = Convert.ToBase64String(wrapped), expires = grant.Expires });
@@ -129,6 +129,12 @@ static X509Certificate2 SelfSigned(string file) {
     return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
 }
 
+/// <summary>Lowercase hex, as the protocol writes hashes, codes, tokens and tags.</summary>
+static class Hex {
+    public static string Of(byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();
+    public static string Random(int length) => Of(RandomNumberGenerator.GetBytes(length));
+}
+
 record PairRequest(string publicKey, string? launch);
 record JoinRequest(string? code, string? launch);
 record AssetRange(string Name, long Start, long Size);
@@ -137,7 +143,7 @@ record Grant(Release Release, byte[] Token, byte[] SessionKey, long Expires) { p
 
 sealed class Server(int port) {
     public int Port => port;
-    public string Tag { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
+    public string Tag { get; } = Hex.Random(32);
     public string MinClient = "1.1.0";
     public int GameBuild = 3323;
     public readonly List<Release> Releases = [];
@@ -191,8 +197,8 @@ sealed class Release {
             aes.Encrypt(nonce, plain.AsSpan(start, length), package.AsSpan(record + 16, length), package.AsSpan(record, 16), aad);
         }
         release.Digest = SHA256.HashData(package);
-        release.Cipher = Convert.ToHexString(release.Digest).ToLowerInvariant();
-        release.IndexHash = Convert.ToHexString(SHA256.HashData(release.Index)).ToLowerInvariant();
+        release.Cipher = Hex.Of(release.Digest);
+        release.IndexHash = Hex.Of(SHA256.HashData(release.Index));
         return release;
     }
 }
