@@ -42,9 +42,7 @@ internal static partial class Program {
     private static async Task AutoPlay(CancellationToken ct) {
         Directory.CreateDirectory(Home);
         using FileStream single = new(Path.Combine(Home, "session.lock"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
-        string fiveM = Path.Combine(Local, "FiveM", "FiveM.exe");
-        if (!File.Exists(fiveM) || GameActive())
-            throw new IOException("Před spuštěním ELRATEC ukonči FiveM. Klient používá standardní instalaci FiveM.");
+        string fiveM = ClosedGame();
         Dictionary<string, PlayerServer> servers = await DirectoryEntries(ct);
         using HttpClient portal = Client(HttpsOrigin(File.ReadAllText(Path.Combine(Home, "network.txt")).Trim(), true));
         Dictionary<string, HttpClient> clients = [];
@@ -72,8 +70,7 @@ internal static partial class Program {
                 if (!clients.TryGetValue(tag, out HttpClient? http)) clients.Add(tag, http = Client(HttpsOrigin(server.origin)));
                 Catalog catalog = await ServerCatalog(http, server, ct);
                 if (NeedsRestart(preparedTag, tag, prepared, catalog)) {
-                    foreach (Mount mount in mounts.AsEnumerable().Reverse()) mount.Dispose();
-                    mounts.Clear();
+                    Unmount(mounts);
                     await Prepare(http, http.BaseAddress!, catalog, mounts, ct);
                     (preparedTag, prepared) = (tag, catalog.releases);
                     if (!ClosingGame(fiveM, launched)) Console.WriteLine("Ukonči FiveM. ELRATEC ho znovu spustí s archivy vybraného serveru.");
@@ -91,7 +88,7 @@ internal static partial class Program {
                 confirmed = await Poll(http, rsa, mounts, now, pairingDeadline, confirmed, ct);
             }
         } finally {
-            foreach (Mount mount in mounts.AsEnumerable().Reverse()) mount.Dispose();
+            Unmount(mounts);
             foreach (HttpClient http in clients.Values) http.Dispose();
         }
     }

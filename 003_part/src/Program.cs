@@ -216,9 +216,7 @@ internal static partial class Program {
             throw new ArgumentException("Zadej HTTPS adresu hráčské služby.");
         Http.BaseAddress = origin;
         Catalog catalog = await ReadCatalog(Http, ct);
-        string fiveM = Path.Combine(Local, "FiveM", "FiveM.exe");
-        if (!File.Exists(fiveM) || GameActive())
-            throw new IOException("Před spuštěním ELRATEC ukonči FiveM. Klient používá standardní instalaci FiveM.");
+        string fiveM = ClosedGame();
         // The address is saved only after its catalog was accepted and the game was found closed.
         File.WriteAllText(settings, origin.AbsoluteUri);
         List<Mount> mounts = [];
@@ -245,9 +243,24 @@ internal static partial class Program {
                 confirmed = await Poll(Http, rsa, mounts, now, pairingDeadline, confirmed, ct);
             }
         } finally {
-            // Mounts are disposed in the reverse order of creation.
-            foreach (Mount mount in mounts.AsEnumerable().Reverse()) mount.Dispose();
+            Unmount(mounts);
         }
+    }
+
+    /// <summary>
+    /// The installed game, which must not be running yet.
+    /// </summary>
+    private static string ClosedGame() {
+        string fiveM = Path.Combine(Local, "FiveM", "FiveM.exe");
+        if (!File.Exists(fiveM) || GameActive())
+            throw new IOException("Před spuštěním ELRATEC ukonči FiveM. Klient používá standardní instalaci FiveM.");
+        return fiveM;
+    }
+
+    private static void Unmount(List<Mount> mounts) {
+        // Mounts are disposed in the reverse order of creation.
+        foreach (Mount mount in mounts.AsEnumerable().Reverse()) mount.Dispose();
+        mounts.Clear();
     }
 
     /// <summary>
