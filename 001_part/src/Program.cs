@@ -117,10 +117,10 @@ internal static class Program
         {
             Console.WriteLine("READY");
             // Commands run until "stop" or end of input; every exit from the loop unmounts the
-            // drive.
+            // drive. A refused unlock answers ERROR and keeps the loop, so the unlock can be retried.
             for(string? line;(line=Console.ReadLine())is not null&&line!="stop";)
             {
-                if(line.StartsWith("unlock ",StringComparison.Ordinal)){pages.InstallKey(line[7..]);Console.WriteLine("UNLOCKED");}
+                if(line.StartsWith("unlock ",StringComparison.Ordinal)){try{pages.InstallKey(line[7..]);Console.WriteLine("UNLOCKED");}catch(Exception ex){Console.Error.WriteLine("ELRATEC | "+ex.GetBaseException().Message);Console.WriteLine("ERROR");}}
                 else if(line=="lock"){pages.LockRelease();Console.WriteLine("LOCKED");}
                 else Console.WriteLine(line=="status"?fs.Counts:"UNKNOWN");
             }

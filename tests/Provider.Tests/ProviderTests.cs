@@ -113,6 +113,7 @@ public sealed class ProviderTests(ProviderFixture fixture) : IClassFixture<Provi
         Assert.Equal("READY", Say("locked"));
         Assert.Equal("READS 0 ASSET_READS 0 REJECTS 0 LOCKED_READS 0", Say("status"));
         byte[] grant = fixture.Grant();
+        Assert.Equal("ERROR", Say("unlock " + Convert.ToBase64String(grant[..32])));
         Assert.Equal("UNLOCKED", Say("unlock " + Convert.ToBase64String(grant)));
         Assert.Equal(HttpStatusCode.OK, fixture.RangeRequest(HttpMethod.Get, "page-keys?first=0&count=1", grant));
         Assert.Equal("LOCKED", Say("lock"));
