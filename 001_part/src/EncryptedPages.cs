@@ -38,14 +38,14 @@ internal sealed class EncryptedPages : IDisposable
     private byte[] ReadPackage(out int plainSize)
     {
         using var source=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
-        if(source.Length<32 || source.Length>135000000) throw new InvalidDataException("Velikost balicku.");
+        if(source.Length<Header || source.Length>135000000) throw new InvalidDataException("Velikost balicku.");
         byte[] file=new byte[(int)source.Length]; source.ReadExactly(file);
         if(!file.AsSpan(0,8).SequenceEqual("WPCACHE2"u8)) throw new InvalidDataException("Format balicku.");
-        long go1=BinaryPrimitives.ReadInt64LittleEndian(file.AsSpan(8));
+        long plainLength=BinaryPrimitives.ReadInt64LittleEndian(file.AsSpan(8));
         // The length must equal the header, plus the plaintext, plus one tag per started page. For
         // 100000 plaintext bytes that is 32+100000+2*16 = 100064.
-        if(go1<=0 || go1>134217728 || 32+go1+((go1+Page-1)/Page)*Tag!=file.Length) throw new InvalidDataException("Delka vozidla.");
-        plainSize=(int)go1;
+        if(plainLength<=0 || plainLength>134217728 || Header+plainLength+((plainLength+Page-1)/Page)*Tag!=file.Length) throw new InvalidDataException("Delka vozidla.");
+        plainSize=(int)plainLength;
         return file;
     }
     /// <summary>
@@ -63,7 +63,7 @@ internal sealed class EncryptedPages : IDisposable
                     if(disk==null){
                         var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read);
                         try{
-                            if(stream.Length!=32+Size+((Size+Page-1)/Page)*Tag || !CryptographicOperations.FixedTimeEquals(SHA256.HashData(stream),expectedHash)) throw new InvalidDataException("Otisk doruceneho balicku.");
+                            if(stream.Length!=Header+Size+((Size+Page-1)/Page)*Tag || !CryptographicOperations.FixedTimeEquals(SHA256.HashData(stream),expectedHash)) throw new InvalidDataException("Otisk doruceneho balicku.");
                             stream.Position=0; package=new byte[Header]; stream.ReadExactly(package);
                             if(!package.AsSpan(0,8).SequenceEqual("WPCACHE2"u8) || BinaryPrimitives.ReadInt64LittleEndian(package.AsSpan(8))!=Size) throw new InvalidDataException("Neplatna hlavicka.");
                         }catch{stream.Dispose();throw;}
@@ -146,7 +146,7 @@ internal sealed partial class OnlineRanges : IDisposable{
             baseAddress=external;}
         // Redirects, cookies and proxies are off, and each response body is capped just above one
         // range.
-        http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,UseProxy=false}){BaseAddress=baseAddress,Timeout=TimeSpan.FromSeconds(5),MaxResponseContentBufferSize=(long)MaxRange+28};}
+        http=new HttpClient(new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,UseProxy=false}){BaseAddress=baseAddress,Timeout=TimeSpan.FromSeconds(5),MaxResponseContentBufferSize=MaxRange+KeyEnvelope};}
     /// <summary>
     /// Calling this again replaces both token and key, which is how unlock works after lock.
     /// </summary>
