@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 
@@ -34,13 +30,13 @@ internal static class SupportedReaders
     public static Dictionary<string, string[]> Paths(string fiveM)
     {
         // Keys ignore case because Windows paths are case-insensitive.
-        var reads = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        var paths = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
             [Path.Combine(fiveM, "FiveM.exe")] = ProfilesForRelease.launcher,
         };
-        foreach (var (build, data) in ProfilesForRelease.builds)
-            reads.Add(Path.Combine(fiveM, "FiveM.app", "data", "cache", "subprocess", $"FiveM_b{build}_GTAProcess.exe"), data);
-        return reads;
+        foreach (var (build, profile) in ProfilesForRelease.builds)
+            paths.Add(Path.Combine(fiveM, "FiveM.app", "data", "cache", "subprocess", $"FiveM_b{build}_GTAProcess.exe"), profile);
+        return paths;
     }
 
     /// <summary>
