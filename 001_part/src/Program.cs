@@ -2,7 +2,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using Fsp;
-using Fsp.Interop;
 using VolumeInfo = Fsp.Interop.VolumeInfo;
 using FileInfo = Fsp.Interop.FileInfo;
 

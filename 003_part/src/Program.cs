@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Net;
 using System.Text.RegularExpressions;
 
 internal static partial class Program {

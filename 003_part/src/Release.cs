@@ -1,8 +1,3 @@
-using System.Net.Http.Headers;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-
 /// <summary>
 /// NeedsRestart relies on the value equality of this record.
 /// </summary>
